@@ -6,6 +6,7 @@
  */
 using System.IO;
 using System.Text.Json;
+using GaltaNix.Client.Services.Catalog;
 
 namespace GaltaNix.Client.Services;
 

@@ -841,8 +841,8 @@ public partial class LibraryViewModel : ObservableObject
         // The detail reads the item's IsUnavailable as its superseded state and reports action
         // changes through OnGameStateChanged.
         detail = new GameDetailViewModel(item.Game, _services,
-            onChanged: () => OnGameStateChanged(item),
-            isSuperseded: () => item.IsUnavailable);
+            stateChanged: () => OnGameStateChanged(item),
+            isUnavailable: () => item.IsUnavailable);
         detail.SetUnlock(UnlockFor(item), item.IsLocked);
         // Each IsBusy change of this detail tries to apply a release held for its item.
         var created = detail;

@@ -104,9 +104,9 @@ public sealed class WebGameCatalog : IGameCatalog
 		// copy reports null rather than throwing.
 		return new GameCatalogResult(
 			loaded.Select(r => r.Game!).ToList(),
-			FromBundle: loaded.Any(r => r.Source.IsBundled),
+			hasBundledGames: loaded.Any(r => r.Source.IsBundled),
 			// The oldest stored copy in use; null where no cached copy was used.
-			LibraryCopyStoredAt: loaded
+			oldestCachedAt: loaded
 				.Select(r => r.Source.CachedAt)
 				.Where(t => t is not null)
 				.Min());

@@ -9,7 +9,6 @@
  */
 using GaltaNix.Client.Models;
 using GaltaNix.Client.Services.Catalog;
-using GaltaNix.Client.Services.Settings;
 
 namespace GaltaNix.Client.Services.Stats;
 
