@@ -3,7 +3,7 @@
  * loopback listener receiving the redirect the test sends as the browser, ending in the profile
  * and the stored sign-in; the wrong state, the timeout, a taken port and the token endpoint's
  * failures each giving their SignInMessages text; sign-out, renewal of an expired sign-in, and
- * the rules of the callback check and the loopback listener.
+ * the rules of the callback check, the loopback listener, the token format and Base64Url.
  */
 using System.Net;
 using System.Net.Http;
@@ -204,5 +204,13 @@ public sealed class SignInTests
         var query = await callback.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(("access_denied", "a/b"), (query["error"], query["state"]));
         Assert.Contains(WebUtility.HtmlEncode(Strings.SignInPageFailure), page);
+    }
+
+    [Fact]
+    public void A_token_is_its_alphabet_with_trailing_padding_only_and_Base64Url_is_unpadded_and_url_safe()
+    {
+        Assert.Equal([true, true, false, false, false, false, true, false],
+            new[] { "abc==", "a+/-_.~Z9", "a=bc", "==", "a b", "", new string('a', 4096), new string('a', 4097) }.Select(TokenFormat.IsWellFormed));
+        Assert.Equal("-_8", Base64Url.Encode([0xFB, 0xFF]));
     }
 }

@@ -1,0 +1,59 @@
+/*
+ * Tests the launcher's languages: LocalizationSource, changed as the language setting changes it,
+ * giving English and German text for a key and formatting a key's arguments in the language; and
+ * the choice of the language from the display culture. The first changes the process's
+ * culture, so these run alone.
+ */
+using System.Globalization;
+using GaltaNix.Client.Models;
+using GaltaNix.Client.Resources;
+using GaltaNix.Client.Services;
+using GaltaNix.Client.ViewModels;
+
+namespace GaltaNix.Client.Tests;
+
+[CollectionDefinition(nameof(ProcessCultureCollection), DisableParallelization = true)]
+public sealed class ProcessCultureCollection;
+
+[Collection(nameof(ProcessCultureCollection))]
+public sealed class LocalizationTests
+{
+    [Fact]
+    public void The_source_gives_English_and_German_text_and_formats_arguments_in_the_language()
+    {
+        var source = LocalizationSource.Instance;
+        var before = source.Culture;
+        var changes = 0;
+        EventHandler changed = (_, _) => changes++;
+        source.CultureChanged += changed;
+        var storedAt = new DateTimeOffset(2026, 1, 15, 12, 0, 0, TimeSpan.Zero);
+        try
+        {
+            source.Change(LauncherCulture.English);
+
+            Assert.Equal("Locked", source["LibraryLockedGroup"]);
+            Assert.Equal("The sign-in with Discord took too long. Please try again.", SignInMessages.TimedOut(LoginProvider.Discord));
+            Assert.Contains("1/15/2026", LibraryViewModel.CachedOfflineText(storedAt));
+
+            source.Change(LauncherCulture.Select(CultureInfo.GetCultureInfo("de-AT")));
+
+            Assert.Equal("Gesperrt", source["LibraryLockedGroup"]);
+            Assert.Equal("Die Anmeldung mit Discord hat zu lange gedauert. Bitte versuche es erneut.", SignInMessages.TimedOut(LoginProvider.Discord));
+            Assert.Contains("15.01.2026", LibraryViewModel.CachedOfflineText(storedAt));
+            Assert.Equal("NoSuchKey", source["NoSuchKey"]);
+            Assert.Equal(2, changes);
+        }
+        finally
+        {
+            source.CultureChanged -= changed;
+            source.Change(before);
+        }
+    }
+
+    [Fact]
+    public void A_German_display_culture_keeps_its_region_and_any_other_becomes_English()
+    {
+        Assert.Equal(["de-CH", "de-DE", "en-US", "en-US"],
+            new[] { "de-CH", "de", "fr-FR", "en-GB" }.Select(name => LauncherCulture.Select(CultureInfo.GetCultureInfo(name)).Name));
+    }
+}
