@@ -3,6 +3,7 @@
  * the user chose Install.
  */
 using GaltaNix.Client.Resources;
+using GaltaNix.Client.Services;
 using GaltaNix.Client.Services.Update;
 using MessageDialogViewModel = GaltaNix.Client.ViewModels.MessageDialogViewModel;
 
