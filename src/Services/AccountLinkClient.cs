@@ -10,7 +10,6 @@
  */
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Authentication;
 using System.Text.Json;
@@ -166,12 +165,9 @@ public sealed class AccountLinkClient : IAccountLinkClient
             }
 
             using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(endpoint, "v1/account"));
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", own.Token);
             // The provider key goes in its own header next to the bearer, the same pair PostAsync
             // sends.
-            request.Headers.Add("X-SOLDERO-Provider", own.Provider.Key);
-            request.Headers.UserAgent.Add(LauncherHttp.UserAgent);
-            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            LauncherHttp.AddWorkerHeaders(request, own);
 
             using var response = await _http.SendAsync(request, cancellationToken);
             // Whatever this throws that matches the filter below ends as null, in the same way as
@@ -284,10 +280,7 @@ public sealed class AccountLinkClient : IAccountLinkClient
         {
             Content = JsonContent.Create(body)
         };
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", own.Token);
-        request.Headers.Add("X-SOLDERO-Provider", own.Provider.Key);
-        request.Headers.UserAgent.Add(LauncherHttp.UserAgent);
-        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        LauncherHttp.AddWorkerHeaders(request, own);
 
         // The status code is not checked here: ToResultAsync reads every status, errors included,
         // because the worker's error field picks the message. The scheme check below reads the

@@ -1,6 +1,7 @@
 /*
- * The request conventions every client of the launcher shares: its User-Agent, a GET that names
- * what it accepts, success only over https, and bodies read against a byte ceiling.
+ * The request conventions every client of the launcher shares: its User-Agent, the download
+ * worker's bearer and provider headers, a GET that names what it accepts, success only over
+ * https, and bodies read against a byte ceiling.
  */
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -23,6 +24,20 @@ public static class LauncherHttp
         request.Headers.UserAgent.Add(UserAgent);
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(accept));
         return request;
+    }
+
+    /// <summary>
+    /// Adds what every call to the download worker carries: the account's bearer token, its
+    /// provider in X-SOLDERO-Provider, the launcher's User-Agent and an Accept for JSON.
+    /// </summary>
+    public static void AddWorkerHeaders(HttpRequestMessage request, AccessCredential credential)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        ArgumentNullException.ThrowIfNull(credential);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", credential.Token);
+        request.Headers.Add("X-SOLDERO-Provider", credential.Provider.Key);
+        request.Headers.UserAgent.Add(UserAgent);
+        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
     }
 
     /// <summary>

@@ -10,7 +10,6 @@
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Authentication;
 using System.Text.Json;
@@ -59,7 +58,7 @@ public sealed class AccessRequestClient(
             }
 
             using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(endpoint, "v1/access-requests"));
-            AddHeaders(request, credential);
+            LauncherHttp.AddWorkerHeaders(request, credential);
 
             using var response = await _http.SendAsync(request, cancellationToken);
             LauncherHttp.EnsureSuccessOverHttps(response);
@@ -98,7 +97,7 @@ public sealed class AccessRequestClient(
             {
                 Content = JsonContent.Create(new { game = gameId, name = requesterName }),
             };
-            AddHeaders(request, credential);
+            LauncherHttp.AddWorkerHeaders(request, credential);
 
             using var response = await _http.SendAsync(request, cancellationToken);
             // The scheme is read from the final request URI after any redirects, before the status
@@ -126,14 +125,6 @@ public sealed class AccessRequestClient(
             _log.Warning($"Access request got an invalid answer: {ex.GetType().Name}.");
             return AccessRequestResult.Failed;
         }
-    }
-
-    private static void AddHeaders(HttpRequestMessage request, AccessCredential credential)
-    {
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", credential.Token);
-        request.Headers.Add("X-SOLDERO-Provider", credential.Provider.Key);
-        request.Headers.UserAgent.Add(LauncherHttp.UserAgent);
-        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
     }
 
     private static List<string> ParseGames(byte[] body)

@@ -9,7 +9,6 @@
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Authentication;
 using System.Text.Json;
@@ -72,10 +71,7 @@ public sealed class DownloadUrlProvider(
             {
                 Content = JsonContent.Create(new { game = gameId, usage = _usageEnabled() }),
             };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", credential.Token);
-            request.Headers.Add("X-SOLDERO-Provider", credential.Provider.Key);
-            request.Headers.UserAgent.Add(LauncherHttp.UserAgent);
-            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            LauncherHttp.AddWorkerHeaders(request, credential);
 
             using var response = await _http.SendAsync(request, cancellationToken);
             // The scheme is read from the final request URI after any redirects, before the

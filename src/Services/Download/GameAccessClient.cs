@@ -7,7 +7,6 @@
  */
 using System.IO;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text.Json;
 using GaltaNix.Client.Services.Catalog;
 
@@ -60,10 +59,7 @@ public sealed class GameAccessClient(
             }
 
             using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(endpoint, "v1/access"));
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", credential.Token);
-            request.Headers.Add("X-SOLDERO-Provider", credential.Provider.Key);
-            request.Headers.UserAgent.Add(LauncherHttp.UserAgent);
-            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            LauncherHttp.AddWorkerHeaders(request, credential);
 
             using var response = await _http.SendAsync(request, cancellationToken);
             LauncherHttp.EnsureSuccessOverHttps(response);
