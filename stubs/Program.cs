@@ -7,8 +7,8 @@
  * the OAuth providers under /<host>/<path> (a client reaches them by rewriting
  * https://<host>/<path> to https://localhost:7443/<host>/<path>). The authorize pages sign in the
  * user named by GALTANIX_STUB_USER ("player" when unset) at once and redirect with a code bound to
- * the PKCE challenge. Its own routes under /stub/ make invites, answer access requests and send
- * the signal. State lives in memory (StubState); the certificate in GALTANIX_STUBS_DIR, by
+ * the PKCE challenge. Its own routes under /stub/ make invites, answer access requests, publish a
+ * newer launcher and send the signal. State lives in memory (StubState); the certificate in GALTANIX_STUBS_DIR, by
  * default <local application data>/GaltaNix.Stubs.
  */
 using System.Collections.Concurrent;
@@ -35,34 +35,43 @@ app.UseWebSockets();
 var log = app.Logger;
 log.LogInformation("Certificate (PEM, for SSL_CERT_FILE): {Path}", Path.Combine(folder, "localhost.pem"));
 
-// The game build: a ZIP of the files in game/, with its true size and SHA-256.
+// The game builds: a ZIP of the files in game/ whose version.txt holds the build's version, with its
+// true size and SHA-256. The experimental game is one build ahead of the stable one.
 var gameFolder = Path.Combine(AppContext.BaseDirectory, "game");
-var gameVersion = File.ReadAllText(Path.Combine(gameFolder, "version.txt")).Trim();
-byte[] zip;
-using (var buffer = new MemoryStream())
+GameBuild Pack(string version)
 {
+    using var buffer = new MemoryStream();
     using (var archive = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))
     {
         foreach (var file in Directory.EnumerateFiles(gameFolder, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
         {
-            archive.CreateEntryFromFile(file, Path.GetRelativePath(gameFolder, file).Replace('\\', '/'));
+            var name = Path.GetRelativePath(gameFolder, file).Replace('\\', '/');
+            if (name != "version.txt")
+            {
+                archive.CreateEntryFromFile(file, name);
+                continue;
+            }
+            using var writer = new StreamWriter(archive.CreateEntry(name).Open());
+            writer.Write(version);
         }
     }
-    zip = buffer.ToArray();
+    var zip = buffer.ToArray();
+    return new GameBuild(version, zip, Convert.ToHexStringLower(SHA256.HashData(zip)));
 }
-var zipSha256 = Convert.ToHexStringLower(SHA256.HashData(zip));
 var buildDay = DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 GameInfo[] games =
 [
-    new("ages-of-crafting", "Ages of Crafting", "Gather, build and craft your way through the ages.", false),
+    new("ages-of-crafting", "Ages of Crafting", "Gather, build and craft your way through the ages.", false,
+        Pack(File.ReadAllText(Path.Combine(gameFolder, "version.txt")).Trim())),
     new("ages-of-crafting-experimental", "Ages of Crafting (Experimental)",
-        "Early builds of Ages of Crafting with features still in testing.", true),
+        "Early builds of Ages of Crafting with features still in testing.", true, Pack("0.0.27.0")),
 ];
 GameInfo? Game(string? id) => games.FirstOrDefault(g => g.Id == id);
 
-// The launcher update: signed with a key made at start, which the launcher does not know.
-const string LauncherVersion = "1.0.1.0";
-const string InstallerName = "GaltaNix-Setup-" + LauncherVersion + ".exe";
+// The launcher update: the launcher's own version until /stub/launcher-release publishes a newer
+// one, signed with a key made at start, which the launcher does not know.
+var launcherVersion = "1.0.0.0";
+string InstallerName() => $"GaltaNix-Setup-{launcherVersion}.exe";
 var installer = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "installer.txt"));
 string installerSignature;
 using (var signingKey = ECDsa.Create(ECCurve.NamedCurves.nistP256))
@@ -273,10 +282,18 @@ app.MapGet("/manifests/{file}", (string file, HttpRequest r) =>
             name = game.Name,
             description = game.Description,
             image = $"https://{r.Host}/images/{game.Id}.png",
-            version = gameVersion,
-            sha256 = zipSha256,
+            version = game.Build.Version,
+            sha256 = game.Build.Sha256,
             requiresAccess = game.RequiresAccess,
-            news = new[] { new { date = buildDay, text = $"Version {gameVersion} is available in the launcher." } },
+            news = new[]
+            {
+                new
+                {
+                    date = buildDay,
+                    text = $"Version {game.Build.Version} is available in the launcher.",
+                    url = $"https://welrolin.example/news/{game.Id}",
+                },
+            },
         })
         : Results.NotFound());
 app.MapGet("/images/{file}", (string file) =>
@@ -325,9 +342,9 @@ app.MapPost("/v1/download", (HttpRequest r, GameBody body) =>
         return Results.Json(new
         {
             url = $"https://{r.Host}/files/{ticket}/{game.Id}.zip",
-            size = zip.LongLength,
-            version = gameVersion,
-            sha256 = zipSha256,
+            size = game.Build.Zip.LongLength,
+            version = game.Build.Version,
+            sha256 = game.Build.Sha256,
             expires_at = expires.ToString("O"),
         });
     }
@@ -341,7 +358,7 @@ app.MapGet("/files/{ticket}/{file}", (string ticket, string file) =>
         {
             return Results.NotFound();
         }
-        return issued.ExpiresAt > DateTimeOffset.UtcNow ? Results.Bytes(zip, "application/zip") : Results.StatusCode(410);
+        return issued.ExpiresAt > DateTimeOffset.UtcNow ? Results.Bytes(Game(issued.Game)!.Build.Zip, "application/zip") : Results.StatusCode(410);
     }
 });
 
@@ -566,20 +583,27 @@ app.MapPost("/stats/playtime.php", (JsonElement body) =>
 // ---- launcher update ------------------------------------------------------------------------
 app.MapGet("/launcher/version", () => Results.Json(new
 {
-    version = LauncherVersion,
-    file = InstallerName,
+    version = launcherVersion,
+    file = InstallerName(),
     sha256 = Convert.ToHexStringLower(SHA256.HashData(installer)),
     size = installer.LongLength,
     signature = installerSignature,
 }));
 app.MapGet("/launcher/installer/{file}", (string file) =>
-    file == InstallerName ? Results.Bytes(installer, "application/octet-stream") : Results.NotFound());
+    file == InstallerName() ? Results.Bytes(installer, "application/octet-stream") : Results.NotFound());
 
 // ---- the stand-in's own controls --------------------------------------------------------------
 app.MapPost("/stub/signal", async () =>
 {
     await SignalAsync("trigger");
     return Results.NoContent();
+});
+
+app.MapPost("/stub/launcher-release", async () =>
+{
+    launcherVersion = "1.0.1.0";
+    await SignalAsync("launcher release");
+    return Results.Json(new { version = launcherVersion });
 });
 
 app.MapPost("/stub/invites", (GameBody body) =>

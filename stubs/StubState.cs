@@ -9,7 +9,9 @@ using System.Text;
 
 namespace GaltaNix.Stubs;
 
-public sealed record GameInfo(string Id, string Name, string Description, bool RequiresAccess);
+public sealed record GameInfo(string Id, string Name, string Description, bool RequiresAccess, GameBuild Build);
+
+public sealed record GameBuild(string Version, byte[] Zip, string Sha256);
 
 public sealed record Identity(string Provider, string UserId);
 
