@@ -37,6 +37,4 @@ public sealed class LoginProvider
 
     /// <summary>The provider for a stored key, or null for a key this version does not know.</summary>
     public static LoginProvider? FromKey(string? key) => All.FirstOrDefault(p => p.Key == key);
-
-    public override string ToString() => Key;
 }

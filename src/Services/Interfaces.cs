@@ -102,12 +102,6 @@ public interface IInfoDialog
     void ShowError(string title, string message);
 }
 
-/// <summary>Asks whether a launcher update is to be installed now.</summary>
-public interface IUpdateDialog
-{
-    bool AskToInstall(string title, string message);
-}
-
 /// <summary>The running launcher process, as the update flow needs it.</summary>
 public interface ILauncherLifetime
 {
@@ -178,11 +172,7 @@ public interface IFolderOpener
 /// <summary>The user's preferences, kept between runs.</summary>
 public interface IPreferencesStore
 {
-    LanguagePreference LoadLanguage();
-
     void SaveLanguage(LanguagePreference language);
-
-    ThemePreference LoadTheme();
 
     void SaveTheme(ThemePreference theme);
 

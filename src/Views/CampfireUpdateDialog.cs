@@ -3,7 +3,6 @@
  * the user chose Install.
  */
 using GaltaNix.Client.Resources;
-using GaltaNix.Client.Services;
 using GaltaNix.Client.Services.Update;
 using MessageDialogViewModel = GaltaNix.Client.ViewModels.MessageDialogViewModel;
 

@@ -52,12 +52,6 @@ public sealed class ImageCache
 	public async Task<string?> GetAsync(Uri imageUri, CancellationToken cancellationToken)
 	{
 		ArgumentNullException.ThrowIfNull(imageUri);
-		if (imageUri.Scheme != Uri.UriSchemeHttps)
-		{
-			_log.Warning($"Game image {imageUri} skipped: not an https URL.");
-			return null;
-		}
-
 		string name = FileNameFor(imageUri);
 		string path = Path.Combine(_directory, name);
 		try

@@ -25,8 +25,6 @@ public sealed class ZipExtractor
 
     public ZipExtractor(int maxEntries, long maxBytes)
     {
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(maxEntries);
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(maxBytes);
         _maxEntries = maxEntries;
         _maxBytes = maxBytes;
     }

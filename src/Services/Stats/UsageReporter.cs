@@ -1,8 +1,9 @@
 /*
  * Sends the anonymous "launcher in use" report as a JSON POST to the statistics endpoint itself,
  * in the way PlayTimeReporter sends a game start: the event name, the hashed account and the
- * launcher's version. It is sent only while the user allows usage statistics, and at most once per
- * local day: the day of the last accepted report is kept in the preferences file.
+ * launcher's version. UsageViewModel calls it only while the user allows usage statistics; it is
+ * sent at most once per local day: the day of the last accepted report is kept in the preferences
+ * file.
  */
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -10,8 +11,8 @@ using System.Net.Http.Json;
 namespace GaltaNix.Client.Services.Stats;
 
 /// <summary>
-/// Reports once a day that the launcher is in use. Network failures do not throw; they are logged
-/// by type and the report is tried again at the next sign-in.
+/// Reports once a day that the launcher is in use. A failure throws to the caller, which logs it by
+/// type; the report is tried again at the next sign-in.
 /// </summary>
 public sealed class UsageReporter : IUsageReporter
 {
@@ -51,38 +52,26 @@ public sealed class UsageReporter : IUsageReporter
     {
         ArgumentException.ThrowIfNullOrEmpty(idHash);
 
-        // The switch is read again here, so a report never leaves after the user turned it off.
         var today = DateOnly.FromDateTime(_time.GetLocalNow().DateTime);
-        if (!_preferences.LoadUsageReportingEnabled()
-            || _preferences.LoadLastUsagePingDate() == today
-            || _options.EndpointUri is not { } endpoint)
+        if (_preferences.LoadLastUsagePingDate() == today || _options.EndpointUri is not { } endpoint)
         {
             return;
         }
 
         using var timeout = new CancellationTokenSource(_timeout);
-        try
+        using var request = new HttpRequestMessage(HttpMethod.Post, endpoint)
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, endpoint)
-            {
-                // Serialises to a body of the form {"event":"launcher_active","player":"...","version":"..."}.
-                Content = JsonContent.Create(new { @event = ActiveEvent, player = idHash, version = _version }),
-            };
-            request.Headers.UserAgent.Add(LauncherHttp.UserAgent);
-            using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
-            if (response.RequestMessage?.RequestUri?.Scheme != Uri.UriSchemeHttps || !response.IsSuccessStatusCode)
-            {
-                _log.Warning($"Usage report not accepted: HTTP {(int)response.StatusCode}.");
-                return;
-            }
+            // Serialises to a body of the form {"event":"launcher_active","player":"...","version":"..."}.
+            Content = JsonContent.Create(new { @event = ActiveEvent, player = idHash, version = _version }),
+        };
+        request.Headers.UserAgent.Add(LauncherHttp.UserAgent);
+        using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
+        if (response.RequestMessage?.RequestUri?.Scheme != Uri.UriSchemeHttps || !response.IsSuccessStatusCode)
+        {
+            _log.Warning($"Usage report not accepted: HTTP {(int)response.StatusCode}.");
+            return;
+        }
 
-            _preferences.SaveLastUsagePingDate(today);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or IOException or UnauthorizedAccessException
-            or OperationCanceledException)
-        {
-            // Only the exception type is logged, never the account hash.
-            _log.Warning($"Usage report failed: {ex.GetType().Name}.");
-        }
+        _preferences.SaveLastUsagePingDate(today);
     }
 }

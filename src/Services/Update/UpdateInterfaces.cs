@@ -1,5 +1,6 @@
 /*
- * The launcher update seams: the check and download, the installer start and its signature check.
+ * The launcher update seams: the check and download, the installer start, its signature check and
+ * the question whether to install.
  */
 namespace GaltaNix.Client.Services.Update;
 
@@ -24,4 +25,10 @@ public interface IInstallerStarter
 public interface IInstallerSignatureVerifier
 {
     bool IsValid(string path, byte[] signature);
+}
+
+/// <summary>Asks whether a launcher update is to be installed now.</summary>
+public interface IUpdateDialog
+{
+    bool AskToInstall(string title, string message);
 }
