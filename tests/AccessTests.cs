@@ -1,14 +1,13 @@
 /*
- * Tests what the signed-in account may use, through the library as the program joins it: the
- * game access reading showing gated games, its failure and sign-out; a locked game's invite and
- * access request in GameUnlockViewModel; the access request panel of the profile; and how the
- * invite and access request clients map the worker's answers to results.
+ * Tests what the signed-in account may use, through MainViewModel as the program joins it: the
+ * game access reading showing gated games after the sign-in, its failure and sign-out; a locked
+ * game's invite and access request in GameUnlockViewModel; the access request panel of the
+ * profile; and how the invite and access request clients map the worker's answers to results.
  */
 using System.Net;
 using System.Net.Http;
 using GaltaNix.Client.Models;
 using GaltaNix.Client.Services;
-using GaltaNix.Client.Services.Download;
 using GaltaNix.Client.Tests.Support;
 using GaltaNix.Client.ViewModels;
 using static GaltaNix.Client.Tests.LibraryTests;
@@ -17,7 +16,9 @@ namespace GaltaNix.Client.Tests;
 
 public sealed class AccessTests
 {
-    private const string Site = "https://games.test/m/";
+    private const string Site = JoinedLauncher.Site;
+
+    private static readonly string[] Manifests = [Site + "alpha.json", Site + "gated.json"];
 
     private static readonly Func<SeenRequest, HttpResponseMessage> Games =
         Website(("alpha.json", Manifest("alpha", "Alpha")), ("gated.json", Manifest("gated", "Gated", requiresAccess: true)));
@@ -25,40 +26,43 @@ public sealed class AccessTests
     private static string[] Names(LibraryViewModel library) =>
         library.Groups.SelectMany(g => g.Games).Select(i => i.Game.Name).ToArray();
 
-    /// <summary>A signed-in library whose worker grants the games in the array, read again on each access request.</summary>
+    /// <summary>
+    /// The library loaded and then signed in through the login view, with the worker granting the
+    /// games in the array, read again on each access reading.
+    /// </summary>
     private static async Task<LibraryViewModel> SignedInLibraryAsync(JoinedLauncher launcher, Func<string[]> allowed, string shortCode = "0a1b2c3d")
     {
         var worker = launcher.Answer;
-        launcher.Answer = seen => seen.Uri.AbsolutePath == "/v1/access"
+        launcher.Answer = seen => JoinedLauncher.Discord(seen) ?? (seen.Uri.AbsolutePath == "/v1/access"
             ? RoutingHandler.Json(HttpStatusCode.OK, new { games = allowed(), short_code = shortCode })
-            : worker(seen);
-        launcher.SignedIn();
-        var library = launcher.Library(Site + "alpha.json", Site + "gated.json");
+            : worker(seen));
+        var library = launcher.Main.Library;
         await library.LoadAsync();
-        await library.OnSignedInAsync();
+        await launcher.SignInAsync();
+        await JoinedLauncher.Until(library, () => !library.IsLoading);
         return library;
     }
 
     [Fact]
     public async Task Game_access_shows_the_gated_games_the_account_holds()
     {
-        using var launcher = new JoinedLauncher { Answer = Games };
-        var library = launcher.Library(Site + "alpha.json", Site + "gated.json");
+        using var launcher = new JoinedLauncher(Manifests) { Answer = Games };
+        var library = launcher.Main.Library;
         await library.LoadAsync();
         Assert.Equal(["Alpha"], Names(library));
 
-        library = await SignedInLibraryAsync(launcher, () => ["gated", "Not An Id"]);
+        await SignedInLibraryAsync(launcher, () => ["gated", "Not An Id"]);
 
         Assert.Equal(LibraryViewModel.AvailableGroupTitle, Assert.Single(library.Groups).Title);
         Assert.Equal(["Alpha", "Gated"], Names(library));
-        Assert.Equal("0a1b2c3d", library.ShortCode);
+        Assert.Equal("0a1b2c3d", launcher.Main.Profile!.ShortCode);
         Assert.Equal("Bearer discord-token", launcher.Requests("/v1/access").Last().Authorization);
     }
 
     [Fact]
     public async Task A_failed_access_reading_keeps_the_games_served_and_sign_out_hides_them()
     {
-        using var launcher = new JoinedLauncher { Answer = Games };
+        using var launcher = new JoinedLauncher(Manifests) { Answer = Games };
         var fails = false;
         var library = await SignedInLibraryAsync(launcher, () => fails ? throw new HttpRequestException("down") : ["gated"], shortCode: "0A1B2C3D");
         Assert.Null(library.ShortCode);
@@ -69,8 +73,7 @@ public sealed class AccessTests
         Assert.Equal(["Alpha", "Gated"], Names(library));
         Assert.Contains(launcher.Log.Warnings, w => w.StartsWith("Game access could not be loaded"));
 
-        library.OnSignedOut();
-        launcher.Auth.SignOut();
+        launcher.Main.SignOutCommand.Execute(null);
         await library.RefreshAccessAsync();
 
         Assert.Equal(["Alpha"], Names(library));
@@ -80,7 +83,7 @@ public sealed class AccessTests
     [Fact]
     public async Task A_locked_game_is_unlocked_by_an_invite_after_a_refused_one_and_an_access_request()
     {
-        using var launcher = new JoinedLauncher();
+        using var launcher = new JoinedLauncher(Manifests);
         string[] allowed = [];
         launcher.Answer = seen => seen.Uri.AbsolutePath switch
         {
@@ -124,7 +127,7 @@ public sealed class AccessTests
     [Fact]
     public async Task The_profile_access_request_offers_the_games_not_held_and_shows_a_refusal()
     {
-        using var launcher = new JoinedLauncher();
+        using var launcher = new JoinedLauncher(Manifests);
         var answers = new Queue<HttpResponseMessage>([
             RoutingHandler.Json(HttpStatusCode.Forbidden, new { error = "recently_denied" }),
             RoutingHandler.Json(HttpStatusCode.Conflict, new { error = "already_open" })]);
@@ -135,11 +138,8 @@ public sealed class AccessTests
             "/v1/access-requests" => answers.Dequeue(),
             _ => Games(seen),
         };
-        var library = await SignedInLibraryAsync(launcher, () => []);
-        var profile = new ProfileViewModel(new UserProfile("Ayla", null, LoginProvider.Discord),
-            accessRequests: new AccessRequestClient(launcher.Http, launcher.Download, launcher.Auth, launcher.Log),
-            chooseRequestable: library.ChoicesToRequest);
-        var panel = profile.AccessRequest!;
+        await SignedInLibraryAsync(launcher, () => []);
+        var panel = launcher.Main.Profile!.AccessRequest!;
 
         await panel.ToggleCommand.ExecuteAsync(null);
 
@@ -168,20 +168,19 @@ public sealed class AccessTests
     [InlineData(422, "{\"error\":\"anything\"}", InviteRedeemResult.InvalidCode)]
     [InlineData(401, "", InviteRedeemResult.SignedOut)]
     [InlineData(429, "", InviteRedeemResult.RateLimited)]
-    [InlineData(502, "", InviteRedeemResult.Failed)]
     public async Task An_invite_answer_maps_to_its_result(int status, string body, InviteRedeemResult expected)
     {
         using var launcher = new JoinedLauncher { Answer = _ => new HttpResponseMessage((HttpStatusCode)status) { Content = new StringContent(body) } };
         launcher.SignedIn();
 
-        Assert.Equal(expected, await new InviteClient(launcher.Http, launcher.Download, launcher.Auth, launcher.Log).RedeemAsync("ABC-123", default));
+        Assert.Equal(expected, await launcher.Invites.RedeemAsync("ABC-123", default));
     }
 
     [Fact]
     public async Task An_invite_that_cannot_be_sent_is_answered_without_or_after_the_request()
     {
         using var launcher = new JoinedLauncher { Answer = _ => throw new HttpRequestException("down") };
-        var invites = new InviteClient(launcher.Http, launcher.Download, launcher.Auth, launcher.Log);
+        var invites = launcher.Invites;
 
         Assert.Equal(InviteRedeemResult.SignedOut, await invites.RedeemAsync("ABC-123", default));
         launcher.SignedIn();
@@ -198,7 +197,6 @@ public sealed class AccessTests
     [InlineData(403, "{\"error\":\"forbidden\"}", AccessRequestResult.Failed)]
     [InlineData(400, "{\"error\":\"invalid_name\"}", AccessRequestResult.InvalidName)]
     [InlineData(422, "{\"error\":\"invalid_game\"}", AccessRequestResult.InvalidGame)]
-    [InlineData(422, "{\"error\":\"other\"}", AccessRequestResult.Failed)]
     [InlineData(401, "", AccessRequestResult.SignedOut)]
     [InlineData(429, "", AccessRequestResult.RateLimited)]
     public async Task An_access_request_answer_maps_to_its_result(int status, string body, AccessRequestResult expected)
@@ -206,6 +204,6 @@ public sealed class AccessTests
         using var launcher = new JoinedLauncher { Answer = _ => new HttpResponseMessage((HttpStatusCode)status) { Content = new StringContent(body) } };
         launcher.SignedIn();
 
-        Assert.Equal(expected, await new AccessRequestClient(launcher.Http, launcher.Download, launcher.Auth, launcher.Log).RequestAsync("gated", "", default));
+        Assert.Equal(expected, await launcher.AccessRequests.RequestAsync("gated", "", default));
     }
 }

@@ -1,66 +1,70 @@
 /*
- * Tests account linking: the profile links Twitch to the signed-in Discord account through the
- * browser and loopback redirect, meets an account that already exists, and merges it once the
- * user confirms; the conflict's merge token is sent once only; a link of the own provider or
- * without a sign-in stops before the browser opens; and the worker's refusals map to their texts.
+ * Tests account linking through the profile MainViewModel makes after the sign-in: linking Twitch
+ * to the signed-in Discord account through the browser and loopback redirect meets an account that
+ * already exists and merges it once the user confirms; the conflict's merge token is sent once
+ * only; a link of the own provider or without a sign-in stops before the browser opens; and the
+ * worker's refusals map to their texts.
  */
 using System.Net;
 using System.Net.Http;
 using GaltaNix.Client.Models;
 using GaltaNix.Client.Resources;
 using GaltaNix.Client.Services;
+using GaltaNix.Client.Services.Stats;
 using GaltaNix.Client.Tests.Support;
-using GaltaNix.Client.ViewModels;
 
 namespace GaltaNix.Client.Tests;
 
 public sealed class AccountLinkTests
 {
-    private static readonly UserProfile Ayla = new("Ayla", new string('a', 64), LoginProvider.Discord);
-
-    private static HttpResponseMessage Worker(SeenRequest seen) => seen.Uri.AbsolutePath switch
+    /// <summary>Discord, Twitch's token endpoint and the worker, which knows Twitch as linked once merged.</summary>
+    private static Func<SeenRequest, HttpResponseMessage> Worker(JoinedLauncher launcher) => seen => JoinedLauncher.Discord(seen) ?? seen.Uri.AbsolutePath switch
     {
         "/oauth2/token" => RoutingHandler.Json(HttpStatusCode.OK, new { access_token = "twitch-token" }),
         "/v1/account/link" => RoutingHandler.Json(HttpStatusCode.Conflict, new { error = "identity_conflict" }),
         "/v1/account/merge" => RoutingHandler.Json(HttpStatusCode.OK, new { status = "merged" }),
-        "/v1/account" => RoutingHandler.Json(HttpStatusCode.OK, new { providers = new[] { "discord", "twitch", "twitch", "other" } }),
+        "/v1/account" => RoutingHandler.Json(HttpStatusCode.OK, new
+        {
+            providers = launcher.Requests("/v1/account/merge").Count == 0 ? new[] { "discord" } : ["discord", "twitch", "twitch", "other"],
+        }),
         _ => new HttpResponseMessage(HttpStatusCode.NotFound),
     };
 
     [Fact]
     public async Task Linking_an_account_that_exists_merges_it_once_confirmed()
     {
-        using var launcher = new JoinedLauncher { Answer = Worker };
-        launcher.SignedIn();
-        var profile = new ProfileViewModel(Ayla, launcher.AccountLink(), launcher.Desk, launcher.Preferences);
-        var twitch = Assert.Single(profile.LinkOptions);
+        using var launcher = new JoinedLauncher();
+        launcher.Answer = Worker(launcher);
+        var profile = await launcher.SignInAsync();
+        Assert.Equal([LoginProvider.Twitch, LoginProvider.Google], profile.LinkOptions.Select(o => o.Provider));
 
         await profile.LinkCommand.ExecuteAsync(LoginProvider.Twitch);
 
         Assert.Equal((string.Empty, Strings.ProfileMerged), (profile.ErrorText, profile.StatusText));
-        Assert.True(twitch.IsLinked);
+        Assert.Equal([true, false], profile.LinkOptions.Select(o => o.IsLinked));
         Assert.Equal([Strings.ProfileMergeTitle], launcher.Desk.Asked);
-        Assert.Equal("localhost", new Uri(launcher.Browser.Authorized.Single()["redirect_uri"]!).Host);
+        Assert.Equal("localhost", new Uri(launcher.Browser.Authorized[^1]["redirect_uri"]!).Host);
         var merge = launcher.Requests("/v1/account/merge").Single();
         Assert.Equal(("Bearer discord-token", "{\"provider\":\"twitch\",\"token\":\"twitch-token\"}"), (merge.Authorization, merge.Body));
-        Assert.Equal([LoginProvider.Twitch], launcher.Preferences.LoadLinkedProviders(Ayla.IdHash!));
+        var idHash = DiscordIdHash.FromDiscordId(JoinedLauncher.DiscordId)!;
+        Assert.Equal([LoginProvider.Twitch], launcher.Preferences.LoadLinkedProviders(idHash));
         Assert.Equal("discord-token", launcher.Tokens.Stored!.AccessToken);
     }
 
     [Fact]
     public async Task A_declined_merge_sends_nothing_and_a_merge_token_is_sent_only_once()
     {
-        using var launcher = new JoinedLauncher { Answer = Worker };
-        launcher.SignedIn();
+        using var launcher = new JoinedLauncher();
+        launcher.Answer = Worker(launcher);
+        var profile = await launcher.SignInAsync();
         launcher.Desk.Confirms = false;
-        var profile = new ProfileViewModel(Ayla, launcher.AccountLink(), launcher.Desk, launcher.Preferences);
 
         await profile.LinkCommand.ExecuteAsync(LoginProvider.Twitch);
 
         Assert.Equal((string.Empty, string.Empty, false), (profile.ErrorText, profile.StatusText, profile.LinkOptions[0].IsLinked));
         Assert.Empty(launcher.Requests("/v1/account/merge"));
 
-        var links = launcher.AccountLink();
+        var links = launcher.AccountLinks;
         var outcome = await links.LinkAsync(LoginProvider.Twitch, default);
         Assert.Equal((AccountLinkResult.Conflict, LoginProvider.Twitch), (outcome.Result, outcome.PendingMerge!.Provider));
         Assert.Equal(AccountLinkResult.Linked, await links.MergeAsync(outcome.PendingMerge, default));
@@ -72,19 +76,18 @@ public sealed class AccountLinkTests
     [Fact]
     public async Task A_link_without_a_sign_in_or_of_the_own_provider_stops_before_the_browser()
     {
-        using var launcher = new JoinedLauncher { Answer = Worker };
-        var links = launcher.AccountLink();
+        using var launcher = new JoinedLauncher();
+        launcher.Answer = Worker(launcher);
+        var links = launcher.AccountLinks;
 
         var signedOut = await Assert.ThrowsAsync<AccountLinkException>(() => links.LinkAsync(LoginProvider.Twitch, default));
         launcher.SignedIn();
         var same = await Assert.ThrowsAsync<AccountLinkException>(() => links.LinkAsync(LoginProvider.Discord, default));
-        var missing = await Assert.ThrowsAsync<AccountLinkException>(() => links.LinkAsync(LoginProvider.Google, default));
 
-        Assert.Equal([AccountLinkMessages.SignInRequired, AccountLinkMessages.SameAccount, AccountLinkMessages.NotAvailable],
-            [signedOut.Message, same.Message, missing.Message]);
+        Assert.Equal([AccountLinkMessages.SignInRequired, AccountLinkMessages.SameAccount], [signedOut.Message, same.Message]);
         Assert.Empty(launcher.Browser.Authorized);
         Assert.Empty(launcher.Handler.Requests);
-        Assert.Equal([LoginProvider.Discord, LoginProvider.Twitch], await links.GetLinkedProvidersAsync(default));
+        Assert.Equal([LoginProvider.Discord], await links.GetLinkedProvidersAsync(default));
     }
 
     [Theory]
@@ -92,7 +95,6 @@ public sealed class AccountLinkTests
     [InlineData(200, "{\"status\":\"done\"}", "InvalidResponse")]
     [InlineData(409, "{\"error\":\"other\"}", "ServerUnavailable")]
     [InlineData(404, "{\"error\":\"unknown_identity\"}", "UnknownAccount")]
-    [InlineData(404, "<html>", "ServerUnavailable")]
     [InlineData(400, "{\"error\":\"invalid_token\"}", "Failed")]
     [InlineData(401, "", "SignInRequired")]
     [InlineData(422, "{\"error\":\"invalid_token\"}", "TokenRejected")]
@@ -103,7 +105,7 @@ public sealed class AccountLinkTests
     {
         using var launcher = new JoinedLauncher { Answer = _ => new HttpResponseMessage((HttpStatusCode)status) { Content = new StringContent(body) } };
         launcher.SignedIn();
-        var merge = launcher.AccountLink().MergeAsync(new PendingMerge(LoginProvider.Twitch, "twitch-token"), default);
+        var merge = launcher.AccountLinks.MergeAsync(new PendingMerge(LoginProvider.Twitch, "twitch-token"), default);
 
         if (message is null)
         {

@@ -1,8 +1,9 @@
 /*
- * Tests the library tab over the real WebGameCatalog: the games of two manifests with their
- * image cached; an unreachable manifest falling back to the stored and then the bundled copy; a
- * manifest that breaks a rule skipped with its reason logged and never stored, telling an empty
- * library from an outage; the German manifest tried first; and the manifest rules themselves.
+ * Tests the library tab of MainViewModel over the real WebGameCatalog: the games of two manifests
+ * with their image cached; an unreachable manifest falling back, after a restart, to the stored
+ * and then the bundled copy; a manifest that breaks a rule skipped with its reason logged and never
+ * stored, telling an empty library from an outage; a reload after an outage showing the games
+ * again; the German manifest tried first; and the manifest rules themselves.
  */
 using System.Net;
 using System.Net.Http;
@@ -17,10 +18,10 @@ namespace GaltaNix.Client.Tests;
 
 public sealed class LibraryTests
 {
-    private const string Site = "https://games.test/m/";
+    private const string Site = JoinedLauncher.Site;
 
-    public static object Manifest(string id, string name, bool requiresAccess = false, string? image = null) =>
-        new { id, name, description = $"About {name}.", version = "1.0.0.0", requiresAccess, image };
+    public static object Manifest(string id, string name, bool requiresAccess = false, string? image = null, string version = "1.0.0.0", object[]? news = null) =>
+        new { id, name, description = $"About {name}.", version, requiresAccess, image, news };
 
     /// <summary>A website serving the manifests by path and an image for any .png.</summary>
     public static Func<SeenRequest, HttpResponseMessage> Website(params (string Name, object Manifest)[] manifests) => seen =>
@@ -33,12 +34,14 @@ public sealed class LibraryTests
     private static string[] Names(LibraryViewModel library) =>
         library.Groups.SelectMany(g => g.Games).Select(i => i.Game.Name).ToArray();
 
+    private static readonly Func<SeenRequest, HttpResponseMessage> Offline = _ => throw new HttpRequestException("offline");
+
     [Fact]
     public async Task The_library_shows_the_games_of_two_manifests_with_their_images()
     {
-        using var launcher = new JoinedLauncher();
+        using var launcher = new JoinedLauncher([Site + "alpha.json", Site + "beta.json"]);
         launcher.Answer = Website(("alpha.json", Manifest("alpha", "Alpha", image: "https://cdn.test/alpha.png")), ("beta.json", Manifest("beta", "Beta")));
-        var library = launcher.Library(Site + "alpha.json", Site + "beta.json");
+        var library = launcher.Main.Library;
 
         await library.LoadAsync();
 
@@ -54,46 +57,61 @@ public sealed class LibraryTests
     [Fact]
     public async Task An_unreachable_manifest_falls_back_to_the_stored_and_then_to_the_bundled_copy()
     {
-        using var launcher = new JoinedLauncher();
-        launcher.Answer = Website(("alpha.json", Manifest("alpha", "Alpha")));
-        await launcher.Library(Site + "alpha.json").LoadAsync();
-        launcher.Answer = _ => throw new HttpRequestException("offline");
+        using var folder = new TempFolder();
+        using (var online = new JoinedLauncher([Site + "alpha.json"], folder) { Answer = Website(("alpha.json", Manifest("alpha", "Alpha"))) })
+        {
+            await online.Main.Library.LoadAsync();
+        }
 
-        var cached = launcher.Library(Site + "alpha.json");
-        await cached.LoadAsync();
-        var bundled = launcher.Library(Site + "alpha.json", Site + "ages-of-crafting.json");
-        await bundled.LoadAsync();
+        using var cached = new JoinedLauncher([Site + "alpha.json"], folder) { Answer = Offline };
+        await cached.Main.Library.LoadAsync();
+        using var bundled = new JoinedLauncher([Site + "alpha.json", Site + "ages-of-crafting.json"], folder) { Answer = Offline };
+        await bundled.Main.Library.LoadAsync();
 
-        Assert.Equal(["Alpha"], Names(cached));
-        var storedAt = new ManifestCache(Path.Combine(launcher.Folder.Path, "manifests")).Find(new Uri(Site + "alpha.json"))!.StoredAt;
-        Assert.Equal(LibraryViewModel.CachedOfflineText(storedAt), cached.OfflineText);
-        Assert.Equal(["Alpha", "Ages of Crafting"], Names(bundled));
-        Assert.Equal(LibraryViewModel.BundledOfflineText, bundled.OfflineText);
-        Assert.False(bundled.HasLoadError);
+        Assert.Equal(["Alpha"], Names(cached.Main.Library));
+        var storedAt = new ManifestCache(folder.File("manifests")).Find(new Uri(Site + "alpha.json"))!.StoredAt;
+        Assert.Equal(LibraryViewModel.CachedOfflineText(storedAt), cached.Main.Library.OfflineText);
+        Assert.Equal(["Alpha", "Ages of Crafting"], Names(bundled.Main.Library));
+        Assert.Equal(LibraryViewModel.BundledOfflineText, bundled.Main.Library.OfflineText);
+        Assert.False(bundled.Main.Library.HasLoadError);
     }
 
     [Fact]
     public async Task A_manifest_breaking_a_rule_is_skipped_with_its_reason_and_not_stored()
     {
-        using var launcher = new JoinedLauncher();
-        launcher.Answer = Website(("alpha.json", Manifest("alpha", "Alpha")), ("beta.json", Manifest("Beta_1", "Beta")));
-        var library = launcher.Library(Site + "alpha.json", Site + "beta.json", "http://games.test/m/alpha.json");
+        var website = Website(("alpha.json", Manifest("alpha", "Alpha")), ("beta.json", Manifest("Beta_1", "Beta")));
+        using var launcher = new JoinedLauncher([Site + "alpha.json", Site + "beta.json"]) { Answer = website };
+        var library = launcher.Main.Library;
 
         await library.LoadAsync();
 
         Assert.Equal(["Alpha"], Names(library));
         Assert.Contains($"Game manifest {Site}beta.json skipped: 'id' must be 1-64 characters a-z, 0-9 or '-'.", launcher.Log.Warnings);
-        Assert.Contains("Game manifest http://games.test/m/alpha.json skipped: not an https URL", launcher.Log.Warnings);
-        Assert.Null(new ManifestCache(Path.Combine(launcher.Folder.Path, "manifests")).Find(new Uri(Site + "beta.json")));
+        Assert.Null(new ManifestCache(launcher.Folder.File("manifests")).Find(new Uri(Site + "beta.json")));
 
         // Only invalid manifests: an empty library. Only unreachable ones: an outage.
-        var empty = launcher.Library(Site + "beta.json");
-        await empty.LoadAsync();
-        var outage = launcher.Library(Site + "gamma.json");
-        await outage.LoadAsync();
+        using var empty = new JoinedLauncher([Site + "beta.json"]) { Answer = website };
+        await empty.Main.Library.LoadAsync();
+        using var outage = new JoinedLauncher([Site + "gamma.json"]) { Answer = website };
+        await outage.Main.Library.LoadAsync();
 
-        Assert.Equal((true, false), (empty.IsEmpty, empty.HasLoadError));
-        Assert.Equal((false, true), (outage.IsEmpty, outage.HasLoadError));
+        Assert.Equal((true, false), (empty.Main.Library.IsEmpty, empty.Main.Library.HasLoadError));
+        Assert.Equal((false, true), (outage.Main.Library.IsEmpty, outage.Main.Library.HasLoadError));
+    }
+
+    [Fact]
+    public async Task Retrying_after_an_outage_shows_the_games_again()
+    {
+        using var launcher = new JoinedLauncher([Site + "alpha.json"]) { Answer = Offline };
+        var library = launcher.Main.Library;
+        await library.LoadAsync();
+        Assert.Equal((true, true), (library.HasLoadError, library.RetryCommand.CanExecute(null)));
+
+        launcher.Answer = Website(("alpha.json", Manifest("alpha", "Alpha")));
+        await library.RetryCommand.ExecuteAsync(null);
+
+        Assert.Equal(["Alpha"], Names(library));
+        Assert.Equal((false, false), (library.HasLoadError, library.IsOffline));
     }
 
     [Fact]

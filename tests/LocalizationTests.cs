@@ -51,9 +51,9 @@ public sealed class LocalizationTests
     }
 
     [Fact]
-    public void A_German_display_culture_keeps_its_region_and_any_other_becomes_English()
+    public void A_neutral_German_display_culture_becomes_German_and_any_other_English()
     {
-        Assert.Equal(["de-CH", "de-DE", "en-US", "en-US"],
-            new[] { "de-CH", "de", "fr-FR", "en-GB" }.Select(name => LauncherCulture.Select(CultureInfo.GetCultureInfo(name)).Name));
+        Assert.Equal(["de-DE", "en-US"],
+            new[] { "de", "fr-FR" }.Select(name => LauncherCulture.Select(CultureInfo.GetCultureInfo(name)).Name));
     }
 }

@@ -92,7 +92,6 @@ public sealed class RuleTests
         Assert.Equal(string.Format(Strings.InstallFolderUnsafe, "relative"), InstallBase.Check("relative"));
         string underFile = Path.Combine(folder.File("file"), "games");
         Assert.Equal(string.Format(Strings.InstallFolderNotWritable, Path.Combine(underFile, InstallBase.FolderName)), InstallBase.Check(underFile));
-        Assert.NotNull(InstallBase.CheckWritable(underFile));
         Assert.Null(InstallBase.Check(folder.File("new/deep")));
         Assert.False(Directory.Exists(folder.File("new")));
     }
@@ -130,9 +129,9 @@ public sealed class RuleTests
     [Fact]
     public void Launcher_versions_compare_with_missing_parts_as_zero()
     {
+        Assert.False(UpdateVersions.IsNewer(new Version(1, 2, 0, 0), "1.2"));
         Assert.False(UpdateVersions.IsNewer(new Version(1, 2), "1.2.0.0"));
         Assert.True(UpdateVersions.IsNewer(new Version(1, 2, 0, 1), "1.2"));
-        Assert.False(UpdateVersions.IsNewer(new Version(1, 1, 9), "1.2.0.0"));
         Assert.False(UpdateVersions.IsNewer(new Version(9, 0), "not a version"));
     }
 

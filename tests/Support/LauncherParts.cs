@@ -149,25 +149,25 @@ public sealed class LauncherParts
     public GameDetailViewModel Detail(Game game) => new(game, Folder.Path, Actions);
 
     /// <summary>A ticket for the build as v1/download answers it.</summary>
-    public static HttpResponseMessage Ticket(byte[] build, string? sha256 = null) => RoutingHandler.Json(HttpStatusCode.OK, new
+    public static HttpResponseMessage Ticket(byte[] build, string? sha256 = null, Version? version = null) => RoutingHandler.Json(HttpStatusCode.OK, new
     {
         url = BuildUrl.AbsoluteUri,
         size = build.Length,
-        version = BuildVersion.ToString(),
+        version = (version ?? BuildVersion).ToString(),
         sha256 = sha256 ?? Convert.ToHexStringLower(SHA256.HashData(build)),
     });
 
     public static HttpResponseMessage Bytes(byte[] body) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(body) };
 
     /// <summary>A build archive: executable, data folder and version file, plus any extra empty entries.</summary>
-    public static byte[] BuildZip(int extraEntries = 0)
+    public static byte[] BuildZip(int extraEntries = 0, Version? version = null)
     {
         using var memory = new MemoryStream();
         using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, leaveOpen: true))
         {
             Write(zip, AgesOfCraftingDetector.ExecutableName, "#!/bin/sh\nexit 0\n");
             Write(zip, AgesOfCraftingDetector.DataFolderName + "/level0", "level data");
-            Write(zip, AgesOfCraftingDetector.VersionFileName, BuildVersion.ToString());
+            Write(zip, AgesOfCraftingDetector.VersionFileName, (version ?? BuildVersion).ToString());
             for (int i = 0; i < extraEntries; i++)
             {
                 zip.CreateEntry($"{AgesOfCraftingDetector.DataFolderName}/extra/{i}");
