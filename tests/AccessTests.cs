@@ -55,7 +55,7 @@ public sealed class AccessTests
 
         Assert.Equal(LibraryViewModel.AvailableGroupTitle, Assert.Single(library.Groups).Title);
         Assert.Equal(["Alpha", "Gated"], Names(library));
-        Assert.Equal("0a1b2c3d", launcher.Main.Profile!.ShortCode);
+        Assert.Equal("0a1b2c3d", library.ShortCode);
         Assert.Equal("Bearer discord-token", launcher.Requests("/v1/access").Last().Authorization);
     }
 

@@ -3,13 +3,12 @@
  * with their image cached; an unreachable manifest falling back, after a restart, to the stored
  * and then the bundled copy; a manifest that breaks a rule skipped with its reason logged and never
  * stored, telling an empty library from an outage; a reload after an outage showing the games
- * again; the German manifest tried first; and the manifest rules themselves.
+ * again; and the manifest rules themselves.
  */
 using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
-using GaltaNix.Client.Resources;
 using GaltaNix.Client.Services.Catalog;
 using GaltaNix.Client.Tests.Support;
 using GaltaNix.Client.ViewModels;
@@ -80,12 +79,13 @@ public sealed class LibraryTests
     public async Task A_manifest_breaking_a_rule_is_skipped_with_its_reason_and_not_stored()
     {
         var website = Website(("alpha.json", Manifest("alpha", "Alpha")), ("beta.json", Manifest("Beta_1", "Beta")));
-        using var launcher = new JoinedLauncher([Site + "alpha.json", Site + "beta.json"]) { Answer = website };
+        using var launcher = new JoinedLauncher([Site + "alpha.json", Site + "beta.json", "http://games.test/m/alpha.json"]) { Answer = website };
         var library = launcher.Main.Library;
 
         await library.LoadAsync();
 
         Assert.Equal(["Alpha"], Names(library));
+        Assert.DoesNotContain(launcher.Handler.Requests, r => r.Uri.Scheme == "http");
         Assert.Contains($"Game manifest {Site}beta.json skipped: 'id' must be 1-64 characters a-z, 0-9 or '-'.", launcher.Log.Warnings);
         Assert.Null(new ManifestCache(launcher.Folder.File("manifests")).Find(new Uri(Site + "beta.json")));
 
@@ -112,21 +112,6 @@ public sealed class LibraryTests
 
         Assert.Equal(["Alpha"], Names(library));
         Assert.Equal((false, false), (library.HasLoadError, library.IsOffline));
-    }
-
-    [Fact]
-    public async Task The_German_manifest_is_read_first_and_the_configured_one_is_the_fallback()
-    {
-        using var launcher = new JoinedLauncher();
-        launcher.Answer = Website(("alpha.de.json", Manifest("alpha", "Alpha auf Deutsch")), ("alpha.json", Manifest("alpha", "Alpha")), ("beta.json", Manifest("beta", "Beta")));
-
-        var german = await launcher.Catalog(() => LauncherCulture.German, Site + "alpha.json", Site + "beta.json").GetGamesAsync(default);
-        var english = await launcher.Catalog(() => LauncherCulture.English, Site + "alpha.json").GetGamesAsync(default);
-
-        Assert.Equal(["Alpha auf Deutsch", "Beta"], german.Games.Select(g => g.Name));
-        Assert.Equal("Alpha", Assert.Single(english.Games).Name);
-        Assert.Single(launcher.Requests("/m/beta.de.json"));
-        Assert.Single(launcher.Requests("/m/alpha.de.json"));
     }
 
     [Theory]

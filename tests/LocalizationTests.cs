@@ -1,13 +1,14 @@
 /*
  * Tests the launcher's languages: LocalizationSource, changed as the language setting changes it,
  * giving English and German text for a key and formatting a key's arguments in the language; and
- * the choice of the language from the display culture. The first changes the process's
- * culture, so these run alone.
+ * the choice of the language from the display culture; and German chosen in the launcher reading
+ * the library's German manifests. These change the process's culture, so they run alone.
  */
 using System.Globalization;
 using GaltaNix.Client.Models;
 using GaltaNix.Client.Resources;
 using GaltaNix.Client.Services;
+using GaltaNix.Client.Tests.Support;
 using GaltaNix.Client.ViewModels;
 
 namespace GaltaNix.Client.Tests;
@@ -46,6 +47,34 @@ public sealed class LocalizationTests
         finally
         {
             source.CultureChanged -= changed;
+            source.Change(before);
+        }
+    }
+
+    [Fact]
+    public async Task Choosing_German_reloads_the_library_from_the_German_manifest_and_the_configured_one_as_fallback()
+    {
+        var source = LocalizationSource.Instance;
+        var before = source.Culture;
+        source.Change(LauncherCulture.English);
+        try
+        {
+            using var launcher = new JoinedLauncher([JoinedLauncher.Site + "alpha.json", JoinedLauncher.Site + "beta.json"]);
+            launcher.Answer = LibraryTests.Website(("alpha.de.json", LibraryTests.Manifest("alpha", "Alpha auf Deutsch")),
+                ("alpha.json", LibraryTests.Manifest("alpha", "Alpha")), ("beta.json", LibraryTests.Manifest("beta", "Beta")));
+            var library = launcher.Main.Library;
+            string[] Names() => library.Groups.SelectMany(g => g.Games).Select(i => i.Game.Name).ToArray();
+            await library.LoadAsync();
+            Assert.Equal(["Alpha", "Beta"], Names());
+
+            launcher.Main.Language.Options.Single(o => o.Preference == LanguagePreference.German).SelectCommand.Execute(null);
+            await JoinedLauncher.Until(library, () => Names()[0] == "Alpha auf Deutsch");
+
+            Assert.Equal(["Alpha auf Deutsch", "Beta"], Names());
+            Assert.Equal([1, 1], new[] { "/m/alpha.de.json", "/m/beta.de.json" }.Select(path => launcher.Requests(path).Count));
+        }
+        finally
+        {
             source.Change(before);
         }
     }

@@ -90,7 +90,7 @@ public sealed class MainTests
         launcher.Answer = seen => more(seen) ?? website(seen);
         await launcher.Main.Library.LoadAsync();
         var detail = launcher.Main.Library.Detail!;
-        launcher.Desk.PickedFolder = LauncherParts.BuildFolder(launcher.Folder.File("found"));
+        launcher.Desk.ChosenFolder = LauncherParts.BuildFolder(launcher.Folder.File("found"));
         detail.AdoptInstallationCommand.Execute(null);
         Assert.Equal(LauncherParts.BuildVersion, detail.Game.InstalledVersion);
         return detail;

@@ -16,7 +16,7 @@ namespace GaltaNix.Client.Tests;
 
 public sealed class UpdateTests
 {
-    private const string AppKey = "BFYigf9tOX/lrRkTCrnuIK+F0OoQRVttbo+nS6vFF9eJe7EJjuRge2o0zi4Y8o6yHiexCUDy353Gxzs12WX1eW4=";
+    private const string AppKey = JoinedLauncher.AppKey;
     private const string Running = "1.2.0.0";
     private static readonly byte[] Installer = "MZ an installer"u8.ToArray();
 

@@ -35,6 +35,7 @@ public sealed class JoinedLauncher : IDisposable
     public const string AppKey = "BFYigf9tOX/lrRkTCrnuIK+F0OoQRVttbo+nS6vFF9eJe7EJjuRge2o0zi4Y8o6yHiexCUDy353Gxzs12WX1eW4=";
 
     private readonly bool _ownsFolder;
+    private readonly HttpClient _downloadHttp;
 
     /// <summary>A launcher reading the given manifests; a folder passed in is a restart on that folder's files.</summary>
     public JoinedLauncher(string[]? manifests = null, TempFolder? folder = null, TimeSpan? callbackTimeout = null)
@@ -44,7 +45,7 @@ public sealed class JoinedLauncher : IDisposable
         Handler = new RoutingHandler(seen => Answer(seen));
         Http = Handler.Client();
         Http.Timeout = TimeSpan.FromSeconds(30);
-        var downloadHttp = Handler.Client();
+        var downloadHttp = _downloadHttp = Handler.Client();
         downloadHttp.Timeout = Timeout.InfiniteTimeSpan;
         var timeout = callbackTimeout ?? TimeSpan.FromSeconds(20);
         var settings = Settings = new LauncherSettings
@@ -241,16 +242,6 @@ public sealed class JoinedLauncher : IDisposable
         return Main.Profile ?? throw new InvalidOperationException("Not signed in: " + Main.Login.ErrorText);
     }
 
-    /// <summary>A catalog over other manifests, read in the culture given, for what the joined one cannot be asked.</summary>
-    public WebGameCatalog Catalog(Func<CultureInfo> culture, params string[] manifests) => new(
-        Http,
-        manifests.Select(m => new Uri(m)).ToList(),
-        new ImageCache(Http, Folder.File("images"), Log),
-        new ManifestCache(Folder.File("manifests")),
-        BundledManifests.Default,
-        Log,
-        culture);
-
     /// <summary>Discord's token and user endpoints: the code and a refresh token give tokens, the access token an account; null for other hosts.</summary>
     public static HttpResponseMessage? Discord(SeenRequest seen)
     {
@@ -301,6 +292,7 @@ public sealed class JoinedLauncher : IDisposable
     public void Dispose()
     {
         Http.Dispose();
+        _downloadHttp.Dispose();
         if (_ownsFolder)
         {
             Folder.Dispose();
@@ -366,7 +358,7 @@ public sealed class AnsweringDesk : IFolderPicker, IFolderOpener, IConfirmationD
 {
     public bool Confirms { get; set; } = true;
 
-    public string? PickedFolder { get; set; }
+    public string? ChosenFolder { get; set; }
 
     /// <summary>Thrown by the folder opener when set.</summary>
     public GameActionException? OpenFails { get; set; }
@@ -379,7 +371,7 @@ public sealed class AnsweringDesk : IFolderPicker, IFolderOpener, IConfirmationD
 
     public List<AccountsDialogViewModel> Accounts { get; } = [];
 
-    public string? PickFolder(string title) => PickedFolder;
+    public string? PickFolder(string title) => ChosenFolder;
 
     public void Open(string folder)
     {
