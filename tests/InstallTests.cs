@@ -1,10 +1,12 @@
 /*
  * Tests the game installation jobs through GameDetailViewModel and the services App.xaml.cs joins:
- * installing a build from v1/download end to end, refusing a build with a wrong SHA-256 or past the
- * extractor's limits, cancelling an install, adopting a build already on disk, removing it from the
- * launcher, moving it and uninstalling it, each on real folders.
+ * installing a build from v1/download end to end, keeping the other records of the installed games
+ * file, refusing a build with a wrong SHA-256 or past the extractor's limits, cancelling an install,
+ * adopting a build already on disk, removing it from the launcher, moving it and uninstalling it,
+ * each on real folders.
  */
 using System.Net;
+using System.Text.Json;
 using GaltaNix.Client.Resources;
 using GaltaNix.Client.Services.Download;
 using GaltaNix.Client.Services.Installation;
@@ -41,6 +43,28 @@ public sealed class InstallTests
         var ticket = parts.Http.Requests[0];
         Assert.Equal("Bearer access-token-1", ticket.Authorization);
         Assert.Contains("\"game\":\"ages-of-crafting\"", ticket.Body);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Recording_an_install_keeps_the_other_records_of_a_file_with_an_entry_lacking_its_path_or_held_open(bool held)
+    {
+        using var folder = new TempFolder();
+        var parts = new LauncherParts(folder, Serving(LauncherParts.BuildZip()));
+        string other = folder.File("other");
+        File.WriteAllText(folder.File("installed.json"),
+            $$"""{"games":[{"id":"other-game","path":{{JsonSerializer.Serialize(other)}}},{"id":"broken-entry"}]}""");
+        var detail = parts.Detail(LauncherParts.NewGame());
+
+        using (held ? new FileStream(folder.File("installed.json"), FileMode.Open, FileAccess.Read, FileShare.None) : null)
+        {
+            await detail.RunActionCommand.ExecuteAsync(null);
+        }
+
+        Assert.Equal(string.Empty, detail.ErrorText);
+        Assert.Equal(other, parts.Installed.Load()["other-game"]);
+        Assert.Equal(!held, parts.Installed.Load().ContainsKey(LauncherParts.GameId));
     }
 
     public static TheoryData<string, byte[], string?> RefusedBuilds => new()

@@ -313,7 +313,7 @@ public sealed class HttpInstallService : IInstallService
         var extractMeter = new TransferRateMeter(_time);
         // Unpack progress is mapped onto 0.85 to 0.97 of the bar; a fraction of 0.25 shows 0.88
         // and 25 percent.
-        var extractProgress = new Progress<ByteProgress>(b => progress.Report(new InstallProgress(
+        var extractProgress = new CallbackProgress<ByteProgress>(b => progress.Report(new InstallProgress(
             DownloadShare + (b.Fraction * ExtractShare),
             DownloadMessages.Extracting(Percent(b.Fraction)),
             extractMeter.Measure(b))));

@@ -7,11 +7,12 @@
  */
 namespace GaltaNix.Client.Services.Installation;
 
-// One entry of the installed games file: which game, and where it is.
+// One entry of the installed games file: which game, and where it is. Neither is required when
+// reading, so an entry that lacks one is skipped by Load instead of failing the whole file.
 public sealed class InstalledGameEntry
 {
-    public required string Id { get; init; }
-    public required string Path { get; init; }
+    public string? Id { get; init; }
+    public string? Path { get; init; }
 }
 
 // Top level object of the installed games file.
@@ -55,10 +56,14 @@ public sealed class JsonInstalledGameStore : IInstalledGameStore
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "GaltaNix", "installed.json");
 
-    public IReadOnlyDictionary<string, string> Load()
+    public IReadOnlyDictionary<string, string> Load() => Load(forUpdate: false);
+
+    // For an update, a file that is there but cannot be read throws, so that Save and Remove do
+    // not write their one change over every other recorded install.
+    private Dictionary<string, string> Load(bool forUpdate)
     {
         var result = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (InstalledGameEntry entry in ReadFile()?.Games ?? [])
+        foreach (InstalledGameEntry entry in ReadFile(forUpdate)?.Games ?? [])
         {
             if (!IsValid(entry))
             {
@@ -67,7 +72,8 @@ public sealed class JsonInstalledGameStore : IInstalledGameStore
                 continue;
             }
             // TryAdd keeps the first entry for an id, so a duplicate later in the file is ignored.
-            result.TryAdd(entry.Id, entry.Path);
+            // IsValid has checked that both are there.
+            result.TryAdd(entry.Id!, entry.Path!);
         }
         return result;
     }
@@ -82,14 +88,14 @@ public sealed class JsonInstalledGameStore : IInstalledGameStore
 
         // Saving is read-modify-write: the whole file is loaded again, the entry is replaced or
         // added, and everything is written back.
-        var paths = new Dictionary<string, string>(Load(), StringComparer.Ordinal);
+        var paths = Load(forUpdate: true);
         paths[gameId] = installPath;
         Write(paths);
     }
 
     public void Remove(string gameId)
     {
-        var paths = new Dictionary<string, string>(Load(), StringComparer.Ordinal);
+        var paths = Load(forUpdate: true);
         // An id that is not stored causes no write.
         if (!paths.Remove(gameId))
         {
@@ -112,8 +118,9 @@ public sealed class JsonInstalledGameStore : IInstalledGameStore
         File.Move(tempPath, _path, overwrite: true);
     }
 
-    // Null when there is no file yet, or when it cannot be read.
-    private InstalledGamesFile? ReadFile()
+    // Null when there is no file yet, or when it cannot be read; for an update, a disk or access
+    // error is thrown instead.
+    private InstalledGamesFile? ReadFile(bool forUpdate)
     {
         try
         {
@@ -142,7 +149,7 @@ public sealed class JsonInstalledGameStore : IInstalledGameStore
             // the same as no file.
             return System.Text.Json.JsonSerializer.Deserialize<InstalledGamesFile>(json, Options);
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        catch (Exception e) when (e is System.Text.Json.JsonException || (!forUpdate && e is IOException or UnauthorizedAccessException))
         {
             _log.Warning($"Installed games file ignored: {e.GetType().Name}.");
             return null;
