@@ -143,7 +143,7 @@ public partial class App : Application
 
         // One instance shared by GameActionServices and UpdateViewModel, so both see the same
         // launcher status.
-        var signalStatus = new LauncherStatus();
+        var launcherStatus = new LauncherStatus();
 
         // SynchronizationContext.Current is captured here on the UI thread, where WPF has
         // installed its dispatcher context, so the tracker can post work back to that thread.
@@ -167,7 +167,7 @@ public partial class App : Application
             new CampfireConfirmationDialog(),
             browser,
             playTime,
-            signalStatus);
+            launcherStatus);
 
         // Receives both HTTP clients and a WpfLauncherLifetime holding the single-instance mutex,
         // so the update flow can release that mutex and shut the application down.
@@ -183,7 +183,7 @@ public partial class App : Application
                 LauncherUpdateService.DefaultDirectory),
             new CampfireUpdateDialog(),
             new CampfireInfoDialog(),
-            signalStatus,
+            launcherStatus,
             new WpfLauncherLifetime(_instanceMutex),
             log,
             LauncherVersion.Current);

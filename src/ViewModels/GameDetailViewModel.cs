@@ -277,13 +277,13 @@ public sealed partial class GameDetailViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanPlayInstalled))]
     private Task PlayInstalledAsync() => RunAsync(GameState.Ready);
 
-    private async Task RunAsync(GameState action)
+    private async Task RunAsync(GameState state)
     {
         // Snapshot used afterwards to tell whether the action changed the game's state.
         GameState stateBefore = Game.State;
         using CancellationTokenSource cancellation = new();
         _cancellation = cancellation;
-        _runningState = action;
+        _runningState = state;
         _progressText = null;
         _transfer = null;
         ProgressPercent = 0;
@@ -296,7 +296,7 @@ public sealed partial class GameDetailViewModel : ObservableObject
         // without that request is not caught here and propagates.
         try
         {
-            await action.RunActionAsync(
+            await state.RunActionAsync(
                 Game,
                 _services,
                 new CallbackProgress<InstallProgress>(ReportProgress),

@@ -63,7 +63,7 @@ public partial class LibraryViewModel : ObservableObject
     /// Token source of the newest access fetch; a fetch whose source was cancelled returns without
     /// applying anything.
     /// </summary>
-    private CancellationTokenSource? _accessRequest;
+    private CancellationTokenSource? _accessFetch;
     /// <summary>
     /// Null while anonymous or before any access result. Then IsVisible only shows games that need
     /// no access, are installed or have a busy detail, and FindLocked returns nothing.
@@ -413,20 +413,20 @@ public partial class LibraryViewModel : ObservableObject
         var byId = result.Games.Where(g => g is not null).GroupBy(g => g.Id).ToDictionary(g => g.Key, g => g.First());
         foreach (var item in _allItems)
         {
-            if (!byId.TryGetValue(item.Game.Id, out var catalog))
+            if (!byId.TryGetValue(item.Game.Id, out var fresh))
             {
                 continue;
             }
 
             // The items the user sees take the live texts. Release parameters stay untouched until
             // no action is using them.
-            item.Game.ReplaceTexts(catalog);
+            item.Game.ReplaceTexts(fresh);
             _details.TryGetValue(item, out var detail);
             // A busy detail keeps its release and the new one waits in _heldReleases, but its
             // texts are refreshed right away.
             if (detail is not null && detail.IsBusy)
             {
-                _heldReleases[item] = catalog;
+                _heldReleases[item] = fresh;
                 RefreshItem(item, detail);
             }
             else
@@ -434,7 +434,7 @@ public partial class LibraryViewModel : ObservableObject
                 // Dropping any held entry stops an older held release from overwriting this newer
                 // one later.
                 _heldReleases.Remove(item);
-                item.Game.ReplaceRelease(catalog);
+                item.Game.ReplaceRelease(fresh);
                 RefreshItem(item, detail);
             }
         }
@@ -467,12 +467,12 @@ public partial class LibraryViewModel : ObservableObject
     {
         // Runs on every IsBusy change but acts only when the detail is idle. Remove both tests for
         // and takes the held release, so it applies once.
-        if (detail.IsBusy || !_heldReleases.Remove(item, out var catalog))
+        if (detail.IsBusy || !_heldReleases.Remove(item, out var held))
         {
             return;
         }
 
-        item.Game.ReplaceRelease(catalog);
+        item.Game.ReplaceRelease(held);
         item.NotifyStateChanged();
         detail.NotifyStateChanged();
     }
@@ -538,9 +538,9 @@ public partial class LibraryViewModel : ObservableObject
             return;
         }
 
-        _accessRequest?.Cancel();
+        _accessFetch?.Cancel();
         var request = new CancellationTokenSource();
-        _accessRequest = request;
+        _accessFetch = request;
         // While this is set, ShowsGames is false and IsLoading stays true until this request
         // settles.
         _accessLoading = true;
@@ -625,8 +625,8 @@ public partial class LibraryViewModel : ObservableObject
     public void OnSignedOut()
     {
         _signedIn = false;
-        _accessRequest?.Cancel();
-        _accessRequest = null;
+        _accessFetch?.Cancel();
+        _accessFetch = null;
         _allowedIds = null;
         // Unlocks are reset, not dropped, so the items keep the same instances after the next
         // sign-in.
@@ -675,12 +675,12 @@ public partial class LibraryViewModel : ObservableObject
             return false;
         }
 
-        var playing = _allItems.FirstOrDefault(i => i.Game.Id == "ages-of-crafting")?.Game;
+        var stable = _allItems.FirstOrDefault(i => i.Game.Id == "ages-of-crafting")?.Game;
         // Example: stable at 1.4 and experimental at 1.3 or 1.4 gives true, and experimental at
         // 1.5 gives false. A missing stable item or a missing version gives false.
-        return playing?.AvailableVersion is not null
+        return stable?.AvailableVersion is not null
             && game.AvailableVersion is not null
-            && game.AvailableVersion <= playing.AvailableVersion;
+            && game.AvailableVersion <= stable.AvailableVersion;
     }
 
     /// <summary>

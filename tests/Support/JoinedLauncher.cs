@@ -110,7 +110,7 @@ public sealed class JoinedLauncher : IDisposable
             Folder.File("downloads"),
             () => InstallBase.Resolve(preferences.LoadInstallFolder()!));
 
-        var signalStatus = new LauncherStatus();
+        var launcherStatus = new LauncherStatus();
 
         var playTime = new PlayTimeTracker(
             new JsonPlayTimeStore(Folder.File("playtime.json"), log),
@@ -132,7 +132,7 @@ public sealed class JoinedLauncher : IDisposable
             Desk,
             browser,
             playTime,
-            signalStatus);
+            launcherStatus);
 
         var updates = new UpdateViewModel(
             new LauncherUpdateService(
@@ -146,7 +146,7 @@ public sealed class JoinedLauncher : IDisposable
                 Folder.File("updates")),
             Desk,
             Desk,
-            signalStatus,
+            launcherStatus,
             Desk,
             log,
             LauncherVersion.Current);

@@ -78,11 +78,11 @@ public sealed class GameUninstaller
     {
         ArgumentNullException.ThrowIfNull(game);
 
-        var extra = _detectors.For(game.Id).UninstallNote;
+        var note = _detectors.For(game.Id).UninstallNote;
         var question = string.Format(CultureInfo.CurrentCulture, Strings.UninstallQuestion, game.Name, game.InstallPath);
 
         // An empty note adds nothing, so no trailing space is appended.
-        return extra.Length == 0 ? question : question + " " + extra;
+        return note.Length == 0 ? question : question + " " + note;
     }
 
     /// <summary>Deletes the build; an account, profile or configuration the vendor keeps elsewhere is untouched.</summary>
@@ -146,8 +146,8 @@ public sealed class GameUninstaller
         // Paths are compared after normalising. C:\ and its root are both C:\ after trimming, so a
         // drive root is refused, while C:\Games\ trims to C:\Games and passes.
         var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
-        var bare = Path.TrimEndingDirectorySeparator(Path.GetPathRoot(full) ?? string.Empty);
-        if (string.Equals(full, bare, StringComparison.OrdinalIgnoreCase))
+        var driveRoot = Path.TrimEndingDirectorySeparator(Path.GetPathRoot(full) ?? string.Empty);
+        if (string.Equals(full, driveRoot, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }

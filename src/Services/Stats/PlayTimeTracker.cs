@@ -334,19 +334,19 @@ public sealed class PlayTimeTracker : IPlayTimeTracker
             // De regel verlaat de wachtrij; aangenomen tijd telt mee in het servertotaal.
             lock (_gate)
             {
-                var servedSeconds = new Dictionary<string, long>(_file.ServerSeconds);
+                var serverSeconds = new Dictionary<string, long>(_file.ServerSeconds);
                 if (outcome == ReportOutcome.Accepted)
                 {
                     // Example: a stored server total of 600 and an accepted entry of 90 give 690
                     // at once, before the server is read again. A rejected entry is removed
                     // without being added.
-                    servedSeconds[entry.Game] = servedSeconds.GetValueOrDefault(entry.Game) + entry.Seconds;
+                    serverSeconds[entry.Game] = serverSeconds.GetValueOrDefault(entry.Game) + entry.Seconds;
                 }
 
                 Save(_file with
                 {
                     Queue = [.. _file.Queue.Where(e => e.MessageId != entry.MessageId)],
-                    ServerSeconds = servedSeconds,
+                    ServerSeconds = serverSeconds,
                 });
             }
         }
