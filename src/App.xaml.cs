@@ -51,7 +51,7 @@ public partial class App : Application
 
     // Single-Instance-Schutz. Liegt in App, weil ein Start, der ihn nicht
     // bekommt, noch gar kein Fenster hat — MainWindow kann ihn nicht besitzen.
-    private readonly LauncherInstanceMutex _instanceMutex = new("GaltaNix.Running");
+    private readonly LauncherInstanceMutex _instanceMutex = new(LauncherInstanceMutex.DefaultName);
 
     /// <summary>
     /// Its token is passed to MainViewModel.StartAsync; OnExit cancels it so that the work started
@@ -86,7 +86,7 @@ public partial class App : Application
         ReportUnexpectedErrors(log);
 
         // Read from the folder of the executable, not from the working directory.
-        var settings = LauncherSettings.Load(Path.Combine(AppContext.BaseDirectory, "appsettings.json"));
+        var settings = LauncherSettings.Load(Path.Combine(AppContext.BaseDirectory, LauncherSettings.FileName));
         var browser = new SystemBrowserLauncher();
         var tokenStore = new ProtectedTokenStore(ProtectedTokenStore.DefaultPath);
         var listenerFactory = new LoopbackRedirectListenerFactory();

@@ -27,7 +27,7 @@ public static class AccountIdHash
         if (string.IsNullOrEmpty(id) || id.Length > MaxIdLength || !id.All(c => IsAllowed(provider, c)))
             return null;
 
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"soldero-stats-v1:{provider.Key}:{id}"))).ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{DiscordIdHash.Prefix}{provider.Key}:{id}"))).ToLowerInvariant();
     }
 
     static bool IsAllowed(LoginProvider provider, char c) => provider == LoginProvider.Google

@@ -94,8 +94,8 @@ public sealed class JsonPlayTimeStore : IPlayTimeStore
     /// </summary>
     static Dictionary<string, long> ValidSeconds(IReadOnlyDictionary<string, long>? seconds) =>
         (seconds ?? new Dictionary<string, long>())
-        .Where(p => PlayTimeRules.IsValidGame(p.Key) && p.Value is >= 0 and <= 100_000_000)
-        .Take(64).ToDictionary(p => p.Key, p => p.Value);
+        .Where(p => PlayTimeRules.IsValidGame(p.Key) && p.Value is >= 0 and <= PlayTimeRules.MaxServerSeconds)
+        .Take(PlayTimeRules.MaxGames).ToDictionary(p => p.Key, p => p.Value);
 
     static List<PendingPlayTime> ValidQueue(IReadOnlyList<PendingPlayTime> queue)
     {
@@ -112,7 +112,7 @@ public sealed class JsonPlayTimeStore : IPlayTimeStore
 
         // The queue is oldest first, so trimming keeps the newest 200. For example, 250 valid
         // entries are reduced to entries 50 through 249.
-        return kept.Count <= 200 ? kept : kept.GetRange(kept.Count - 200, 200);
+        return kept.Count <= PlayTimeRules.MaxQueued ? kept : kept.GetRange(kept.Count - PlayTimeRules.MaxQueued, PlayTimeRules.MaxQueued);
     }
 
     PlayTimeFile? Read()

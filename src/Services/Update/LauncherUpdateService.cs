@@ -184,7 +184,7 @@ public sealed class LauncherUpdateService : ILauncherUpdateService
             throw new InvalidDataException("Version file was redirected to another host.");
         // Version file, sha256, size, file name: a few hundred bytes on any real host.
         var body = await LauncherHttp.ReadLimitedAsync(
-            response.Content, 4096, cancellationToken);
+            response.Content, UpdateManifestReader.MaxBytes, cancellationToken);
         return UpdateManifestReader.Read(body);
     }
 

@@ -73,7 +73,7 @@ public static class UpdateManifestReader
         // The 64-byte buffer admits exactly 64 decoded bytes. Longer input fails the decode for
         // lack of room, and shorter input fails the written check, so an 88-character padded
         // string is the expected form.
-        var decoded = new byte[64];
+        var decoded = new byte[EcdsaInstallerSignatureVerifier.SignatureBytes];
         if (Convert.TryFromBase64String(value, decoded, out var written) && written == decoded.Length)
             return decoded;
 
