@@ -301,8 +301,7 @@ public partial class LibraryViewModel : ObservableObject
             _takesOverReleases = true;
         }
 
-        var request = Renew(ref _contentReload);
-        var result = await FetchAgainAsync(request, "Reloading the game texts failed, the previous ones stay");
+        var result = await FetchAgainAsync(Renew(ref _contentReload), "Reloading the game texts failed, the previous ones stay");
 
         // Releases go first, and ApplyReleases also replaces texts. ApplyTexts then refreshes
         // every item, detail and group in the current language.
@@ -845,12 +844,11 @@ public partial class LibraryViewModel : ObservableObject
             isUnavailable: () => item.IsUnavailable);
         detail.SetUnlock(UnlockFor(item), item.IsLocked);
         // Each IsBusy change of this detail tries to apply a release held for its item.
-        var created = detail;
-        created.PropertyChanged += (_, e) =>
+        detail.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(GameDetailViewModel.IsBusy))
             {
-                ApplyHeldRelease(item, created);
+                ApplyHeldRelease(item, detail);
             }
         };
         _details.Add(item, detail);

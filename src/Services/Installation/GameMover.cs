@@ -382,9 +382,7 @@ public sealed class GameMover
         {
             // DriveInfo is built from the path's root, so the target folder need not exist yet. A
             // path without a root falls back to the path itself.
-            var info = new DriveInfo(Path.GetPathRoot(target) ?? target);
-
-            return info.AvailableFreeSpace;
+            return new DriveInfo(Path.GetPathRoot(target) ?? target).AvailableFreeSpace;
         }
         catch (Exception error) when (error is IOException or ArgumentException or UnauthorizedAccessException)
         {
@@ -523,9 +521,8 @@ public sealed class GameMover
             throw new IOException($"'{file.FullName}' is a link.");
         }
 
-        var directory = Path.GetDirectoryName(to);
         // Parent folders are created here too, so a top-level file entry needs no folder step.
-        Directory.CreateDirectory(directory!);
+        Directory.CreateDirectory(Path.GetDirectoryName(to)!);
 
         // A rented array may be larger than requested, which is why each read is limited to
         // CopyBlockSize.

@@ -62,7 +62,7 @@ public sealed class JsonPlayTimeStore : IPlayTimeStore
         return new PlayTimeFile
         {
             Format = file.Format,
-            Player = DiscordIdHash.IsWellFormed(file.Player ?? string.Empty) ? file.Player : null,
+            Player = DiscordIdHash.IsWellFormed(file.Player) ? file.Player : null,
             Open = (file.Open ?? Array.Empty<OpenPlaySession>())
                 .Where(s => s is not null && PlayTimeRules.IsValidGame(s.Game) && s.LastSeen >= s.StartedAt)
                 .Take(MaxOpen).ToList(),

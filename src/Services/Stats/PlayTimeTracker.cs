@@ -135,8 +135,7 @@ public sealed class PlayTimeTracker : IPlayTimeTracker
             _heartbeats[gameId] = _time.CreateTimer(_ => Heartbeat(gameId), null, HeartbeatInterval, HeartbeatInterval);
 
             // Een eventueel achtergebleven open spelmoment van dit spel wordt vervangen door een nieuw.
-            var file = _file with { Open = [.. _file.Open.Where(s => s.Game != gameId), new OpenPlaySession(gameId, now, now)] };
-            Save(file);
+            Save(_file with { Open = [.. _file.Open.Where(s => s.Game != gameId), new OpenPlaySession(gameId, now, now)] });
         }
 
         // Only the first copy of a game reaches this call. The report runs in the background and
@@ -519,7 +518,7 @@ public sealed class PlayTimeTracker : IPlayTimeTracker
         // 17,280,000 seconds. The cast truncates, so 59.9 becomes 59, and anything under one
         // second, including a negative duration, is dropped.
         var seconds = (long)Math.Min(duration.TotalSeconds,
-            PlayTimeRules.MaxQueued * (double)PlayTimeRules.MaxSeconds);
+            PlayTimeRules.MaxQueued * PlayTimeRules.MaxSeconds);
         if (seconds < 1)
         {
             return file;
