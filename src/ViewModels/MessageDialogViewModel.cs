@@ -11,7 +11,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace GaltaNix.Client.ViewModels;
 
 /// <summary>
-/// Dialog mit eigenem Fenster (UX_Optik.md: „alle Systemdialoge… in das Fenster geholt"). Der Aufrufer
+/// Dialog mit eigenem Fenster: alle Systemdialoge werden in das Fenster geholt. Der Aufrufer
 /// legt den Text fest und liest nach dem Schließen ab, ob bestätigt wurde.
 /// </summary>
 public sealed partial class MessageDialogViewModel : ObservableObject
@@ -56,8 +56,7 @@ public sealed partial class MessageDialogViewModel : ObservableObject
 
     /// <summary>
     /// Warnung vor einem unumkehrbaren Schritt (<see cref="DestructiveQuestion"/>) → wird der
-    /// Ablehnen-Button zur Voreinstellung (INTERACTION_Fenster_Besonderheiten_Tasten.md Schritt&#160;5
-    /// nennt genau dafür ein Beispiel) und der Eröffnungsfokus liegt auf ihm — nur so fällt ein
+    /// Ablehnen-Button zur Voreinstellung und der Eröffnungsfokus liegt auf ihm — nur so fällt ein
     /// beiläufiges Enter oder Leertaste nicht versehentlich auf die Bestätigung eines Löschens.
     /// </summary>
     public bool IsDeclineDefault { get; }

@@ -72,7 +72,7 @@ public sealed class GameAccessClient(
             || ex is OperationCanceledException && !cancellationToken.IsCancellationRequested)
         {
             // 4xx/5xx, a response that is not JSON or not a list, a redirect away from the
-            // worker or no network. ensureSuccess and the size cap live in LauncherHttp.
+            // worker or no network. EnsureSuccessOverHttps and ReadLimitedAsync live in LauncherHttp.
             _log.Warning($"Game access could not be loaded, gated games stay hidden: {ex.GetType().Name} {(ex as HttpRequestException)?.StatusCode}.");
             // Also covers an OperationCanceledException that did not come from the caller's token,
             // such as an HttpClient timeout; the caller's own cancellation is not caught.
